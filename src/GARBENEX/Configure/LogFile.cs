@@ -1,0 +1,10 @@
+namespace GARBENEX.Configure
+{
+    /// <summary>
+    /// 日志文件
+    /// </summary>
+    public enum LogFile
+    {
+        FatalError
+    }
+}
