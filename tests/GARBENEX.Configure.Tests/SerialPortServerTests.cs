@@ -25,7 +25,11 @@ namespace GARBENEX.Configure.Tests
                 Assert.True(isRunning);
 
                 far.Write("*000000,003#");
-                for (Int32 i = 0; i < 100 && received.ToString() != "*000000,003#"; i++) { Thread.Sleep(50); }
+                for (Int32 i = 0; i < 100; i++)
+                {
+                    lock (received) { if (received.Length >= 12) { break; } }
+                    Thread.Sleep(50);
+                }
                 lock (received) { Assert.Equal("*000000,003#", received.ToString()); }
 
                 server.Write("FFF");
