@@ -13,7 +13,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void PasswordCheckAcceptsTheRightPasswordAndRefusesAWrongOne()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 session.Write("001", "*000000,001,000000#");
                 Assert.Equal("write 001 True ", session.Listener.Next());
@@ -25,7 +25,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void ReadAllReportsEachSettingEndingAt021()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 session.Config.ReadConfig();
                 String[] ids = Enumerable.Range(0, 10).Select(i => session.Listener.Next().Split(' ')[1]).ToArray();
@@ -38,7 +38,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void ReadOneReportsItsValues()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 session.Config.ReadConfig("005");
                 Assert.Equal("read 005 *000000,005,1#", session.Listener.Next());
@@ -48,7 +48,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void WriteOneIsAcceptedAndReadsBack()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 session.Write("003", "*$$$$$$,003,30,-10,80,20,30#");
                 Assert.Equal("write 003 True ", session.Listener.Next());
@@ -67,15 +67,14 @@ namespace GARBENEX.Configure.Tests
                 "*$$$$$$,015,1,localhost,9000#", "*$$$$$$,018,20#", "*$$$$$$,019,0#", "*$$$$$$,020,1,5550100#",
                 "*$$$$$$,021,30,0,80,20,370#",
             };
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 for (Int32 i = 0; i <= 11; i++)
                 {
-                    Command command = session.Config.CommandList[i];
-                    command.ModifyCommandContent(contents[i]);
-                    session.Config.WriteConfig(command);
-                    Assert.Equal("write " + command.CommandID + " True ", session.Listener.Next());
-                    if (command.CommandID == "001") { session.Config.Password = "123456"; }
+                    String commandID = session.Config.CommandList[i].CommandID;
+                    session.Write(commandID, contents[i]);
+                    Assert.Equal("write " + commandID + " True ", session.Listener.Next());
+                    if (commandID == "001") { session.Config.Password = "123456"; }
                 }
             }
         }
@@ -83,7 +82,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void SaveLogHandsOnTheDeviceLog()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 session.Config.ReadConfig("018");
                 session.Listener.Next();
@@ -95,7 +94,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void InitializeIsAnswered()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 session.SerialPort.Write("FFF");
                 session.SerialPort.Write("#DO");
@@ -106,7 +105,7 @@ namespace GARBENEX.Configure.Tests
         [Fact]
         public void CustomCommandGoesOutAsTyped()
         {
-            using (Session session = new Session("000000"))
+            using (Session session = new Session())
             {
                 Command command = new Command();
                 command.CommandID = "";

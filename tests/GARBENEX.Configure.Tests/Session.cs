@@ -41,7 +41,7 @@ namespace GARBENEX.Configure.Tests
 
     /// <summary>
     /// The device stand-in on one end of a pair, and on the other the program's serial port and
-    /// protocol, joined as MainWindow.Run joins them
+    /// protocol, joined as MainWindow.Run joins them, with the device's password
     /// </summary>
     public class Session : IDisposable
     {
@@ -56,7 +56,7 @@ namespace GARBENEX.Configure.Tests
         /// </summary>
         public StringBuilder Buffer { get; } = new StringBuilder();
 
-        public Session(String password)
+        public Session()
         {
             _Device = new Device(_Pair.Far, "000000");
             _Device.Open();
@@ -68,7 +68,7 @@ namespace GARBENEX.Configure.Tests
             };
             SerialPort.Run();
             Config = new Config.Protocol.GARBENEX(SerialPort, Listener);
-            Config.Password = password;
+            Config.Password = "000000";
         }
 
         /// <summary>
