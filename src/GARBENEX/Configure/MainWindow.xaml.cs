@@ -220,7 +220,7 @@ namespace GARBENEX.Configure
                     // buffered and parsed.
                     this.Dispatcher.Invoke(new AppendTextDelegate(InputLog), obj);
 
-                    Buffer.Append(obj);
+                    lock (Buffer) { Buffer.Append(obj); }
                     // Buffer keeps every received string, and btnInit_Click searches it for its
                     // reply.
                     _Config.Analysis(obj);
@@ -441,9 +441,11 @@ namespace GARBENEX.Configure
                     while (IsAllWriting)
                     {
                         // Checked before the index test, so a failed command ends the batch with
-                        // IsExecuteSucceed still false and the user sees "Write Failed".
-                        if (MultipleWrite_IsExit) { break; }
-                        if (MultipleWrite_Index > len) 
+                        // IsExecuteSucceed false (an accepted 001 may have set it) and the user
+                        // sees "Write Failed".
+                        if (MultipleWrite_IsExit) { IsExecuteSucceed = false; break; }
+                        // Done only once the last command's own wait has finished.
+                        if (MultipleWrite_Index > len && MultipleWrite_IsNext) 
                         { 
                             IsExecuteSucceed = true;
                             break;
@@ -496,10 +498,10 @@ namespace GARBENEX.Configure
                         //等待反馈   
                         for (int j = 0; command.Status == 1 && j < 5; j++) { Thread.Sleep(1000); }
 
-                        // A status below 2 means no reply arrived in time. The command is marked
-                        // failed and the batch loop stops at its next pass instead of sending the
-                        // following command.
-                        if (command.Status < 2) //返回失败
+                        // A status other than 2 means no reply arrived in time or the device
+                        // refused. The command is marked failed and the batch loop stops at its
+                        // next pass instead of sending the following command.
+                        if (command.Status != 2) //返回失败
                         {
                             command.ModifyStatus(3);
                             this.MultipleWrite_IsExit = true;
@@ -664,7 +666,7 @@ namespace GARBENEX.Configure
 
                 // The IP field takes a host name or address shorter than 26 characters.
                 if (txt_015_IP.Text.ToString().Length >= 26) { MessageBox.Show("015 : IP is error (must < 26 chars)", "", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly); return false; }
-                if (Convert.ToInt32(txt_015_Port.Text.ToString()) > 65535) { MessageBox.Show("015 : Port is error [1,65535]", "", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly); return false; }
+                if (Convert.ToInt32(txt_015_Port.Text.ToString()) < 1 || Convert.ToInt32(txt_015_Port.Text.ToString()) > 65535) { MessageBox.Show("015 : Port is error [1,65535]", "", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly); return false; }
 
                 if (Convert.ToInt32(txt_018_Interval.Text) < 1 || Convert.ToInt32(txt_018_Interval.Text) > 60) { MessageBox.Show("018 : Interval is error.[1,60]", "", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly); return false; }
 
@@ -983,11 +985,13 @@ namespace GARBENEX.Configure
                 // Shares the IsExecute guard with the other tasks, so initialization cannot
                 // overlap a read or write.
                 if (IsExecute) { MessageBox.Show("Please wait for other tasks to complete!", "Message", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+                // Without a connected port the task could not write, and IsExecute would stay set.
+                if (!IsRunning) { MessageBox.Show("Initialize failure", "Message", MessageBoxButton.OK, MessageBoxImage.Error); return; }
 
                 IsExecute = true;
                 // The buffer is cleared first so that an earlier "CMD OK03" cannot count as
                 // success.
-                Buffer.Clear();
+                lock (Buffer) { Buffer.Clear(); }
                 new Task(() =>
                 {
                     _SerialPort.Write("FFF");
@@ -999,7 +1003,10 @@ namespace GARBENEX.Configure
                     {
                         try
                         {
-                            if (Buffer.ToString().Contains("CMD OK03"))
+                            // The serial thread appends to Buffer under the same lock.
+                            String received;
+                            lock (Buffer) { received = Buffer.ToString(); }
+                            if (received.Contains("CMD OK03"))
                             {
                                 IsExecute = false;
                                 MessageBox.Show("Initialization successful!", "Message", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1134,13 +1141,15 @@ namespace GARBENEX.Configure
                     else if (commandID=="999") {
                         time = 600;
                     }
+                    // A refusal ends the wait too: OnWriteConfig has then cleared IsWritingCommand
+                    // and shown "Write Failed" itself. Stop clears it as well, but also IsRunning.
                     for (int i = 0; i < time; i++)
                     {
                         Thread.Sleep(1000);
-                        if (IsExecuteSucceed) { break; } 
+                        if (IsExecuteSucceed || (!IsWritingCommand && IsRunning)) { break; } 
                     }
                     IsExecute = false;
-                    if (!IsExecuteSucceed)
+                    if (!IsExecuteSucceed && (IsWritingCommand || !IsRunning))
                     {
                         MessageBox.Show("Write Failed", "Message", MessageBoxButton.OK, MessageBoxImage.Warning);
                         this.Dispatcher.Invoke(new Action(() =>
@@ -1243,7 +1252,7 @@ namespace GARBENEX.Configure
                 {
                     Title = "Save File",
                     Filter = "File（.txt）|*.txt|All File|*.*",
-                    FileName = "Log_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".txt"
+                    FileName = "Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"
                 };
 
                 if (dialog.ShowDialog() == true)

@@ -40,8 +40,9 @@ namespace GARBENEX.Configure
                 lock (this)
                 {
                     var text = new TextRange(rtxtCOM.Document.ContentStart, rtxtCOM.Document.ContentEnd);
-                    // Each "\n" is written as Environment.NewLine, which is "\r\n" on Windows.
-                    sw.Write(text.Text.ToString().Replace("\n", Environment.NewLine));
+                    // Paragraph breaks already come as "\r\n"; each break, "\r\n" or a lone "\n",
+                    // is written as one Environment.NewLine.
+                    sw.Write(text.Text.ToString().Replace("\r\n", "\n").Replace("\n", Environment.NewLine));
                 }
                 sw.Close();
             }
