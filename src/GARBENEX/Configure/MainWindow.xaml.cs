@@ -209,8 +209,8 @@ namespace GARBENEX.Configure
         /// <summary>
         /// 接收数据
         /// </summary>
-        /// <param name="obj"></param>
-        private void _SerialPort_OnRevData(string obj)
+        /// <param name="data"></param>
+        private void _SerialPort_OnRevData(string data)
         {
             try
             {
@@ -218,12 +218,12 @@ namespace GARBENEX.Configure
                 {
                     // Invoke is synchronous, so the log window is updated before the text is
                     // buffered and parsed.
-                    this.Dispatcher.Invoke(new AppendTextDelegate(InputLog), obj);
+                    this.Dispatcher.Invoke(new AppendTextDelegate(InputLog), data);
 
-                    lock (Buffer) { Buffer.Append(obj); }
+                    lock (Buffer) { Buffer.Append(data); }
                     // Buffer keeps every received string, and btnInit_Click searches it for its
                     // reply.
-                    _Config.Analysis(obj);
+                    _Config.Analysis(data);
                 }
             }
             catch (Exception ex)
@@ -235,8 +235,8 @@ namespace GARBENEX.Configure
         /// <summary>
         /// 关闭
         /// </summary>
-        /// <param name="obj"></param>
-        private void _SerialPort_OnClosed(string obj)
+        /// <param name="reason"></param>
+        private void _SerialPort_OnClosed(string reason)
         {
             IsRunning = false;
             // Cleared before Stop() so that Stop does not call Dispose on a port that has already
@@ -244,7 +244,7 @@ namespace GARBENEX.Configure
             _SerialPort = null;
             // A non-empty close reason is an error message from the serial layer; an empty one
             // closes quietly.
-            if (!String.IsNullOrEmpty(obj)) { MessageBox.Show(obj, "Message", MessageBoxButton.OK, MessageBoxImage.Error); }
+            if (!String.IsNullOrEmpty(reason)) { MessageBox.Show(reason, "Message", MessageBoxButton.OK, MessageBoxImage.Error); }
             this.Stop();
         }
 
