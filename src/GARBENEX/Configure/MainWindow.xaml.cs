@@ -159,8 +159,7 @@ namespace GARBENEX.Configure
                 {
                     cbbCom.IsEnabled = false;
                     txtPassword.IsEnabled = false;
-                    BitmapImage myBitmapImage = new BitmapImage(new Uri("/Resources/Images/Power_ShutDown.png", UriKind.Relative));
-                    imgPowerON.Source = myBitmapImage;
+                    imgPowerON.Source = new BitmapImage(new Uri("/Resources/Images/Power_ShutDown.png", UriKind.Relative));
                     btnOpen.ToolTip = "Close";
                     btnRead.IsEnabled = true;
                 }));
@@ -265,8 +264,7 @@ namespace GARBENEX.Configure
             {
                 cbbCom.IsEnabled = true;
                 txtPassword.IsEnabled = true;
-                BitmapImage myBitmapImage = new BitmapImage(new Uri("/Resources/Images/Power_ON.png", UriKind.Relative));
-                imgPowerON.Source = myBitmapImage;
+                imgPowerON.Source = new BitmapImage(new Uri("/Resources/Images/Power_ON.png", UriKind.Relative));
                 btnOpen.ToolTip = "Connect";
                 btnRead.IsEnabled = false;
                 btnMulWrite.IsEnabled = false;
@@ -489,10 +487,6 @@ namespace GARBENEX.Configure
 
                         if (String.IsNullOrEmpty(command.CommandContent)) { command.ModifyStatus(3); }
                         else { command.ModifyStatus(1); }
-                        this.Dispatcher.Invoke(new Action(() =>
-                        {
-
-                        }));
 
                         this._Config.WriteConfig(command);
                         //等待反馈   
@@ -505,10 +499,6 @@ namespace GARBENEX.Configure
                         {
                             command.ModifyStatus(3);
                             this.MultipleWrite_IsExit = true;
-                            this.Dispatcher.Invoke(new Action(() =>
-                            {
-
-                            }));
                         }
 
                         // Runs whether the write succeeded or failed, so the loop in MultipleWrite
@@ -615,8 +605,7 @@ namespace GARBENEX.Configure
                 // PC's UTC time unless the user edits it.
                 if (commandID == "006")
                 {
-                    String year = "20";
-                    return year + DateTime.UtcNow.ToString("yy-MM-dd HH:mm:ss");
+                    return "20" + DateTime.UtcNow.ToString("yy-MM-dd HH:mm:ss");
                 }
                 else if (commandID == "008") //Support Replace && Response Message 独立、为兼容 /$003,1,1,0#
                 {
